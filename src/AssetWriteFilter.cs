@@ -1865,7 +1865,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             ValidatePath(ref assetPath);
         }
 
-        private static void ValidatePath(ref string path)
+        internal static void ValidatePath(ref string path)
         {
             int index = path.IndexOfAny(new char[] { '/', '\\' });
 
