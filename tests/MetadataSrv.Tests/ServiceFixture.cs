@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using Microsoft.Win32;
 using IxmeZo.MetadataAdmin;
 using IxmeZo.Mseries.MetadataSrv;
 using Xunit;
@@ -17,6 +19,8 @@ namespace MetadataSrv.Tests
         public ServiceFixture()
         {
             Server = Program.Start("single");
+            // QuickTime reference files for the reference file test; read when the first asset job starts.
+            Registry.LocalMachine.OpenSubKey("SOFTWARE\\IxmeZo Group\\MAN", true).SetValue("ReferenceFileType", 1);
         }
 
         public T Client<T>()
@@ -29,6 +33,21 @@ namespace MetadataSrv.Tests
             string clientId = Guid.NewGuid().ToString();
             Client<IMetadataSrv2>().RegisterClientEx("client-machine", name, "pw", "", false, clientId);
             return clientId;
+        }
+
+        public static string Xml(string assetId, bool locked = false)
+        {
+            return string.Format("<Asset AssetId=\"{0}\" MovieId=\"m-{0}\"><Attributes Locked=\"{1}\" Construction=\"DoneConstruction\"/></Asset>", assetId, locked ? "true" : "false");
+        }
+
+        /// <summary>
+        /// A new bin under V:\media, as the client names it and as it lies on disk.
+        /// </summary>
+        public static string NewBin(out string folder)
+        {
+            string name = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            folder = "/tmp/mseries/vol/media/" + name;
+            return @"V:\media\" + name;
         }
 
         public void Dispose()
