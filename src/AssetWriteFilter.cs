@@ -837,7 +837,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
         private bool IsInsideAssetFolder(string path)
         {
-            string basePath = Path.GetFullPath(_assetPath).TrimEnd('\\', '/') + "\\";
+            string basePath = Path.GetFullPath(_assetPath).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
             string fullPath = Path.GetFullPath(path);
             return fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase);
         }
@@ -1053,7 +1053,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             List<string> fileNames = new List<string>(Directory.EnumerateFiles(oldDir));
             foreach (string file in fileNames)
             {
-                int bloc = file.LastIndexOf("\\");
+                int bloc = file.LastIndexOf(Path.DirectorySeparatorChar);
                 string fileName = file.Substring(bloc, file.Length - bloc);
                 Console.WriteLine("Before move: from {0} to {1}.", oldDir + fileName, newDir + fileName);
                 File.Move(oldDir + fileName, newDir + fileName);
@@ -1063,7 +1063,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             List<string> dirNames = new List<string>(Directory.EnumerateDirectories(oldDir));
             foreach (string subdir in dirNames)
             {
-                int bloc = subdir.LastIndexOf("\\");
+                int bloc = subdir.LastIndexOf(Path.DirectorySeparatorChar);
                 string subdirName = subdir.Substring(bloc, subdir.Length - bloc);
                 Console.WriteLine("Move directory: from {0} to {1}.", subdir, newDir + subdirName);
                 MoveDirectory(subdir, newDir + subdirName);
@@ -1531,6 +1531,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                     }
 
                     _jpegFile.Write(image, 0, image.Length);
+                    _jpegFile.SetLength(image.Length);
                     _jpegFile.Flush();
 
                     _thumbnail = new byte[image.Length];
@@ -1930,7 +1931,7 @@ namespace IxmeZo.Mseries.MetadataSrv
         {
             try
             {
-                int retSlash = strDirectory.IndexOf("\\");
+                int retSlash = strDirectory.IndexOf(Path.DirectorySeparatorChar, 1);
 
                 if (retSlash <= 0)
                     return long.MaxValue;

@@ -3132,7 +3132,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         {
 
                             //eg. V:\media\default\~ch_rec_1.cmf
-                            string[] attachedDrive = clipName.Split('\\');
+                            string[] attachedDrive = clipName.Split(Path.DirectorySeparatorChar);
                             //get the last entry in the array
                             string clipNameDB = attachedDrive[attachedDrive.Length - 1];
                             //remove the last 4 characters eg. '.cmf'
