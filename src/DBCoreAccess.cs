@@ -23,9 +23,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             "CREATE TABLE IF NOT EXISTS MovieGroup (binId TEXT PRIMARY KEY, binName TEXT NOT NULL, parentId TEXT NOT NULL)",
             "CREATE TABLE IF NOT EXISTS Movie (id TEXT PRIMARY KEY, name TEXT NOT NULL, binId TEXT NOT NULL, construction TEXT)",
             "CREATE TABLE IF NOT EXISTS Extension (id TEXT PRIMARY KEY, movieId TEXT NOT NULL, name TEXT, value TEXT)",
-            "CREATE TABLE IF NOT EXISTS Reference (id TEXT PRIMARY KEY, assetId TEXT NOT NULL)",
-            "CREATE INDEX IF NOT EXISTS MovieBin ON Movie (binId, name)",
-            "CREATE INDEX IF NOT EXISTS GroupParent ON MovieGroup (parentId, binName)"
+            "CREATE TABLE IF NOT EXISTS Reference (id TEXT PRIMARY KEY, assetId TEXT NOT NULL)"
         };
         private static readonly string[] AttachmentsSchema =
         {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Microsoft.Win32;
+using Mono.Data.Sqlite;
 using IxmeZo.MetadataAdmin;
 using IxmeZo.Mseries.MetadataSrv;
 using Xunit;
@@ -18,6 +19,15 @@ namespace MetadataSrv.Tests
 
         public ServiceFixture()
         {
+            // A scratch clip left by an earlier run, with its row; the start's clean-up removes both.
+            string db = "/tmp/mseries/vol/media/media.db";
+            Directory.CreateDirectory("/tmp/mseries/vol/media/default/~rec.cmf");
+            DBCoreAccess.CreateMediaDB(db);
+            DBCoreAccess.SetVolumeInfo("V:", db);
+            DBCoreAccess.PostUpdate("<ns:Notice ClientId=\"test\" DatasetName=\"V:\" sql=\"INSERT OR IGNORE INTO MovieGroup VALUES ('bin-default', 'default', 'root')\"/>");
+            DBCoreAccess.PostUpdate("<ns:Notice ClientId=\"test\" DatasetName=\"V:\" sql=\"INSERT OR IGNORE INTO Movie VALUES ('movie-rec', '~rec', 'bin-default', 'DoneConstruction')\"/>");
+            DBCoreAccess.Close(db);
+
             Server = Program.Start("single");
             // QuickTime reference files for the reference file test; read when the first asset job starts.
             Registry.LocalMachine.OpenSubKey("SOFTWARE\\IxmeZo Group\\MAN", true).SetValue("ReferenceFileType", 1);
@@ -48,6 +58,15 @@ namespace MetadataSrv.Tests
             string name = "t" + Guid.NewGuid().ToString("N").Substring(0, 8);
             folder = "/tmp/mseries/vol/media/" + name;
             return @"V:\media\" + name;
+        }
+
+        public static object Scalar(string sql)
+        {
+            using (SqliteConnection connection = new SqliteConnection("Data Source=/tmp/mseries/vol/media/media.db"))
+            {
+                connection.Open();
+                return new SqliteCommand(sql, connection).ExecuteScalar();
+            }
         }
 
         public void Dispose()
