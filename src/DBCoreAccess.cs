@@ -100,14 +100,72 @@ namespace IxmeZo.Mseries.MetadataSrv
 
             lock (_lock)
             {
+                Execute(DatasetPath(element.GetAttribute("DatasetName")), new string[] { element.GetAttribute("sql") });
+                _changes.Add(doc.OuterXml);
+            }
+        }
+
+        /// <summary>
+        /// The database of a dataset (a volume key); an empty or unknown name means the one volume.
+        /// </summary>
+        internal static string DatasetPath(string name)
+        {
+            lock (_lock)
+            {
                 string path;
-                if (!_datasets.TryGetValue(element.GetAttribute("DatasetName"), out path))
+                if (!_datasets.TryGetValue(name, out path))
                 {
                     foreach (string volumePath in _datasets.Values)
                         path = volumePath;
                 }
-                Execute(path, new string[] { element.GetAttribute("sql") });
-                _changes.Add(doc.OuterXml);
+                return path;
+            }
+        }
+
+        internal static string[] DatasetNames()
+        {
+            lock (_lock)
+            {
+                return new List<string>(_datasets.Keys).ToArray();
+            }
+        }
+
+        /// <summary>
+        /// The rows that a query gives, each a column name to value map; args are bound as @p0, @p1...
+        /// </summary>
+        internal static List<Dictionary<string, object>> Query(string path, string sql, params object[] args)
+        {
+            List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
+            lock (_lock)
+            {
+                using (SqliteCommand command = new SqliteCommand(sql, Connection(path)))
+                {
+                    for (int i = 0; i < args.Length; i++)
+                        command.Parameters.AddWithValue("@p" + i, args[i]);
+                    using (SqliteDataReader reader = command.ExecuteReader())
+                    {
+                        while (reader.Read())
+                        {
+                            Dictionary<string, object> row = new Dictionary<string, object>();
+                            for (int i = 0; i < reader.FieldCount; i++)
+                                row[reader.GetName(i)] = reader.GetValue(i);
+                            rows.Add(row);
+                        }
+                    }
+                }
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// Writes a consistent copy of a database to a new file; returns how many notices the feed held then.
+        /// </summary>
+        internal static int Snapshot(string path, string file)
+        {
+            lock (_lock)
+            {
+                Query(path, "VACUUM INTO @p0", UnixPath(file));
+                return _changes.Count;
             }
         }
 

@@ -418,6 +418,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 _connected = true;
                 _flushThread = new Thread(RunWriteFilterFlush);
                 _flushThread.Start();
+                new Thread(RunDBCacheUpdate).Start();
 
                 if (!IsEmulator)
                 {
