@@ -386,7 +386,12 @@ namespace IxmeZo.Mseries.MetadataSrv
         public string GetAssetPath(string volume, string assetId)
         {
             string path;
-            if (_renamed.TryGetValue(assetId, out path))
+            bool renamed;
+            lock (_lock)
+            {
+                renamed = _renamed.TryGetValue(assetId, out path);
+            }
+            if (renamed)
                 return Found(path, assetId);
             List<Row> rows = Query(volume, "SELECT name, binId FROM Movie WHERE id=@p0", assetId);
             if (rows.Count == 0)
@@ -397,7 +402,12 @@ namespace IxmeZo.Mseries.MetadataSrv
         public string GetBinPath(string volume, string binId)
         {
             string path;
-            if (_renamed.TryGetValue(binId, out path))
+            bool renamed;
+            lock (_lock)
+            {
+                renamed = _renamed.TryGetValue(binId, out path);
+            }
+            if (renamed)
                 return Found(path, binId);
             string bins = string.Empty;
             for (string id = binId; id != Root; )
