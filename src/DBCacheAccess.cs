@@ -361,7 +361,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 name = name.Substring(0, name.Length - AssetWriteFilter.AssetExtension.Length);
             List<Row> rows = Query(assetPath, "SELECT id FROM Movie WHERE binId=@p0 AND name=@p1 COLLATE NOCASE", binId, name);
             assetId = rows.Count > 0 ? Convert.ToString(rows[0]["id"]) : string.Empty;
-            return rows.Count > 0 && !IsRenamed(rows[0]["id"]);
+            return rows.Count > 0 && !IsRenamed(rows[0]["id"], out _);
         }
 
         public bool TryGetBinId(string binPath, out string binId, out string parentId)
@@ -375,7 +375,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             foreach (string name in bins.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 List<Row> rows = Query(binPath, "SELECT binId FROM MovieGroup WHERE parentId=@p0 AND binName=@p1 COLLATE NOCASE", binId, name);
-                if (rows.Count == 0 || IsRenamed(rows[0]["binId"]))
+                if (rows.Count == 0 || IsRenamed(rows[0]["binId"], out _))
                     return false;
                 parentId = binId;
                 binId = Convert.ToString(rows[0]["binId"]);
@@ -386,12 +386,7 @@ namespace IxmeZo.Mseries.MetadataSrv
         public string GetAssetPath(string volume, string assetId)
         {
             string path;
-            bool renamed;
-            lock (_lock)
-            {
-                renamed = _renamed.TryGetValue(assetId, out path);
-            }
-            if (renamed)
+            if (IsRenamed(assetId, out path))
                 return Found(path, assetId);
             List<Row> rows = Query(volume, "SELECT name, binId FROM Movie WHERE id=@p0", assetId);
             if (rows.Count == 0)
@@ -402,12 +397,7 @@ namespace IxmeZo.Mseries.MetadataSrv
         public string GetBinPath(string volume, string binId)
         {
             string path;
-            bool renamed;
-            lock (_lock)
-            {
-                renamed = _renamed.TryGetValue(binId, out path);
-            }
-            if (renamed)
+            if (IsRenamed(binId, out path))
                 return Found(path, binId);
             string bins = string.Empty;
             for (string id = binId; id != Root; )
@@ -460,13 +450,13 @@ namespace IxmeZo.Mseries.MetadataSrv
         }
 
         /// <summary>
-        /// Whether an id was renamed or removed, so that its database path no longer leads to it.
+        /// Whether an id was renamed or removed (its path then null), so that its database path no longer leads to it.
         /// </summary>
-        private bool IsRenamed(object id)
+        private bool IsRenamed(object id, out string path)
         {
             lock (_lock)
             {
-                return _renamed.ContainsKey(Convert.ToString(id));
+                return _renamed.TryGetValue(Convert.ToString(id), out path);
             }
         }
 
