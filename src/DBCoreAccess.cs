@@ -206,30 +206,19 @@ namespace IxmeZo.Mseries.MetadataSrv
 
         public static void ReadAttachment(string path, string id, out object data, out int size)
         {
-            lock (_lock)
-            {
-                SqliteCommand command = Command(path, "SELECT data FROM Attachment WHERE id=@id", id);
-                data = command.ExecuteScalar() as byte[];
-                size = data == null ? 0 : ((byte[])data).Length;
-            }
+            List<Dictionary<string, object>> rows = Query(path, "SELECT data FROM Attachment WHERE id=@p0", id);
+            data = rows.Count > 0 ? rows[0]["data"] as byte[] : null;
+            size = data == null ? 0 : ((byte[])data).Length;
         }
 
         public static void WriteAttachment(string path, string id, object data)
         {
-            lock (_lock)
-            {
-                SqliteCommand command = Command(path, "INSERT OR REPLACE INTO Attachment (id, data) VALUES (@id, @data)", id);
-                command.Parameters.AddWithValue("@data", data);
-                command.ExecuteNonQuery();
-            }
+            Query(path, "INSERT OR REPLACE INTO Attachment (id, data) VALUES (@p0, @p1)", id, data);
         }
 
         public static void DeleteAttachment(string path, string id)
         {
-            lock (_lock)
-            {
-                Command(path, "DELETE FROM Attachment WHERE id=@id", id).ExecuteNonQuery();
-            }
+            Query(path, "DELETE FROM Attachment WHERE id=@p0", id);
         }
 
         /// <summary>
@@ -267,22 +256,12 @@ namespace IxmeZo.Mseries.MetadataSrv
             return Path.GetFullPath(path.Replace('\\', '/'));
         }
 
-        private static SqliteCommand Command(string path, string sql, string id)
-        {
-            SqliteCommand command = new SqliteCommand(sql, Connection(path));
-            command.Parameters.AddWithValue("@id", id);
-            return command;
-        }
-
         private static void Execute(string path, string[] sql)
         {
             lock (_lock)
             {
                 foreach (string statement in sql)
-                {
-                    using (SqliteCommand command = new SqliteCommand(statement, Connection(path)))
-                        command.ExecuteNonQuery();
-                }
+                    Query(path, statement);
             }
         }
 
@@ -290,14 +269,8 @@ namespace IxmeZo.Mseries.MetadataSrv
         {
             try
             {
-                lock (_lock)
-                {
-                    using (SqliteCommand command = new SqliteCommand(sql, Connection(path)))
-                    {
-                        object result = command.ExecuteScalar();
-                        return result == null || (result as string) == "ok";
-                    }
-                }
+                List<Dictionary<string, object>> rows = Query(path, sql);
+                return rows.Count == 0 || rows[0].ContainsValue("ok");
             }
             catch (Exception e)
             {
