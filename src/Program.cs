@@ -39,7 +39,9 @@ namespace IxmeZo.Mseries.MetadataSrv
             Environment.CurrentDirectory = work;
 
             RegistryKey vfs = Registry.LocalMachine.OpenSubKey("SOFTWARE\\IxmeZo Group\\MAN\\vfs");
-            Directory.CreateDirectory((string)vfs.GetValue("0unc", "") != "" ? (string)vfs.GetValue("0unc") : (string)vfs.GetValue("0"));
+            VolumeInfo volume = new VolumeInfo((string)vfs.GetValue("0"));
+            volume.UncPath = (string)vfs.GetValue("0unc");
+            Directory.CreateDirectory(volume.Volume);
             RegistryKey cvfs = Registry.LocalMachine.OpenSubKey("Software\\ADIC\\CentraVision File System\\1");
             if (cvfs != null)
                 CopyTree(Path.Combine(shipped, "cvfs"), (string)cvfs.GetValue("CvfsRoot"), false);
