@@ -53,6 +53,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             if (!ok)
             {
                 Console.WriteLine("    NameLock timed out for '{0}'", name);
+                _name = String.Empty;
             }
         }
 
@@ -75,7 +76,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         ok = true;
                         if (!String.IsNullOrEmpty(_name))
                             _names.Add(_name, DateTime.Now);
-                        if (!String.IsNullOrEmpty(_name2))
+                        if (!String.IsNullOrEmpty(_name2) && _name2 != _name)
                             _names.Add(_name2, DateTime.Now);
                     }
                 }
@@ -93,11 +94,12 @@ namespace IxmeZo.Mseries.MetadataSrv
             if (!ok)
             {
                 Console.WriteLine("    NameLock timed out for '{0}'", name);
+                _name = _name2 = String.Empty;
             }
         }
 
         /// <summary>
-        /// Removes the names whether or not this instance actually obtained them.
+        /// Removes the names that this instance obtained; a claim that timed out holds none.
         /// </summary>
         public void Dispose()
         {

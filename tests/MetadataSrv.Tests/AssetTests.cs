@@ -50,6 +50,7 @@ namespace MetadataSrv.Tests
             Refused("already exists", () => _srv.CreateAsset(_ann, _bin + @"\clip1", ServiceFixture.Xml("c1")));
             Assert.True(_srv.AssetExists(_ann, _bin + @"\clip1"));
             Assert.Contains("Exists=\"true\" Open=\"true\"", _srv.GetAssetState(_ann, "c1", _bin + @"\clip1", 0));
+            Assert.Contains("Exists=\"true\"", _srv.GetAssetState(_ann, _bin + @"\clip1", _bin + @"\clip1", 0));
 
             Refused("is in use", () => _srv.DeleteAsset(_ann, _bin + @"\clip1"));
             _srv.CloseAsset(_ann, "c1");
