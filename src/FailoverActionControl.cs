@@ -98,6 +98,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                 // re-enter at once. A Set that arrives during polling starts one more pass
                 // afterwards.
                 cvfsFailoverEvent.Reset();
+                retries = 0;
+                bool peerStopped = false;
 
                 // This is the baseline; any later reading that differs from it counts as the state
                 // having settled.
@@ -125,10 +127,10 @@ namespace IxmeZo.Mseries.MetadataSrv
                             // Stopping the peer's CVFS services is meant to push the shared file
                             // system onto this server. The loop then polls for a full new round
                             // before giving up.
-                            ServiceController cvfsServiceController = new ServiceController("CvfsPM", failoverMonitor.peerFSMName);
-                            ServiceController
+                            using ServiceController cvfsServiceController = new ServiceController("CvfsPM", failoverMonitor.peerFSMName);
+                            using ServiceController
                             cvfsRPCServiceController = new ServiceController("CvfsRPCPM", failoverMonitor.peerFSMName);
-                            if (cvfsServiceController != null && cvfsRPCServiceController != null)
+                            if (!peerStopped && cvfsServiceController != null && cvfsRPCServiceController != null)
                             {
                                 if (cvfsServiceController.Status == ServiceControllerStatus.Running)
                                 {
@@ -141,6 +143,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                                 // Resetting the count gives the shared file system a whole new
                                 // retry window after the peer services were stopped.
                                 retries = 0;
+                                peerStopped = true;
                                 continue;
                             }
                         }
@@ -148,7 +151,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                         {
                         }
                         // This is reached when the service controllers throw, for example when the
-                        // peer machine cannot be reached. The server then takes the active role
+                        // peer machine cannot be reached, or when the new round after stopping the
+                        // peer's services ends unsettled. The server then takes the active role
                         // without waiting for the shared file system.
                         failoverMonitor.SetActiveServer(true);
                         break;
@@ -291,7 +295,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 if (localOk && !peerOk)
                 {
                     // Check if SNFS is running at standby Fsm
-                    Ping pingPeer = new Ping();
+                    using Ping pingPeer = new Ping();
                     PingReply reply = pingPeer.Send(failoverMonitor.peerFSMName);
                     // A successful ping only shows the peer host is reachable. The remoting query
                     // below decides whether the peer is still online.
