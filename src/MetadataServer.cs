@@ -190,7 +190,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                     FileStream fs = new FileStream(string.Format("{0}\\config\\{1}.cfg", cvfsRoot, fileSystemName), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                     StreamReader sr = new StreamReader(fs);
                     string s = sr.ReadLine();
-                    while (s != null && !sr.EndOfStream)
+                    while (s != null)
                     {
                         if (s.IndexOf("Quotas") >= 0 && s.IndexOf("Yes") > 0)
                         {
@@ -430,7 +430,7 @@ namespace IxmeZo.Mseries.MetadataSrv
 
                         // Wait for no more than 30 seconds 
                         DateTime startTime = DateTime.Now;
-                        while (_failoverMonitor == null || (!_failoverMonitor.GetActiveServerInfoIsSet() && (DateTime.Now - startTime).TotalMilliseconds <= _failoverHoldOffInMS))
+                        while ((_failoverMonitor == null || !_failoverMonitor.GetActiveServerInfoIsSet()) && (DateTime.Now - startTime).TotalMilliseconds <= _failoverHoldOffInMS)
                             Thread.Sleep(500);
                     }
                     _badDirThread = new Thread(RunBadDirSearch);
@@ -2246,7 +2246,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 foreach (KeyValuePair<string, VolumeInfo> kvp in _volumeMap)
                 {
                     string volume = kvp.Value.Volume;
-                    DBCoreAccess.Close(volume + DBCoreAccess.MediaRoot);
+                    DBCoreAccess.Close(getDBPath);
                 }
                 LogAccess.LogMsg("MetadataSrv stopped");
                 LogAccess.LogClose();
@@ -2545,7 +2545,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             timer.Start();
             LogAccess.LogMsg("RunBadDirSearch thread is starting.");
 
-            while (IsPrimary == false)
+            while (_connected && IsPrimary == false)
             {
                 // Wait till we are the active metadata service
                 // because we modify the DB in this thread
@@ -2687,6 +2687,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                                     _mediaToDelete.Enqueue(itemToDelete);
                                     mediaToDeleteCount = _mediaToDelete.Count;
                                 }
+                                break;
                             }
                         }
 
@@ -2776,7 +2777,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                             mediaToDeleteCount = _mediaToDelete.Count;
                         }
 
-                        RegistryKey vfsKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\IxmeZo Group\\MAN\\vfs");
+                        using RegistryKey vfsKey = Registry.LocalMachine.OpenSubKey("SOFTWARE\\IxmeZo Group\\MAN\\vfs");
                         _debug = vfsKey.GetValue("Debug").ToString() != "0";
                         _deleteFailedDeletes = vfsKey.GetValue("DeleteFailedDeletes").ToString() == "1";
                     }
@@ -2874,7 +2875,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                     }
                     Thread.Sleep(1000);
                 }
-                return true;
+                return !Directory.Exists(dirToRemove);
             }
             catch (Exception e)
             {

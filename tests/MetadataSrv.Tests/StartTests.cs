@@ -1,5 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using IxmeZo.MetadataAdmin;
 using MetadataProxy;
 using IxmeZo.Mseries.MetadataSrv;
@@ -25,6 +29,34 @@ namespace MetadataSrv.Tests
             Assert.True(admin.IsOnline);
             Assert.Equal(new[] { "V:" }, (string[])_service.Client<IMetadataSrv>().GetVolumes());
             Assert.True(Directory.Exists("/tmp/mseries/vol/media/Recycle Bin"));
+        }
+
+        [Fact]
+        public void PairServerStartsWhenItsFailoverMonitorCannot()
+        {
+            // pair-b's heartbeat port is taken, so its failover monitor fails; the start goes on after its wait
+            using (Socket heartbeat = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
+            {
+                heartbeat.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
+                heartbeat.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.2"), 50001));
+                ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MetadataSrv.exe") + " pair-b");
+                start.UseShellExecute = false;
+                start.RedirectStandardOutput = true;
+                using (Process server = Process.Start(start))
+                {
+                    Task<bool> ready = Task.Run(() =>
+                    {
+                        string line;
+                        while ((line = server.StandardOutput.ReadLine()) != null)
+                            if (line.Contains("MetadataSrv ready"))
+                                return true;
+                        return false;
+                    });
+                    bool started = ready.Wait(60000) && ready.Result;
+                    server.Kill();
+                    Assert.True(started, "pair-b logs that it is ready");
+                }
+            }
         }
 
         [Fact]
