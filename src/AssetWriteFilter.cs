@@ -189,7 +189,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                 if (_doc != null && _primaryUser != null)
                 {
                     XmlElement asset = (XmlElement)_doc.SelectSingleNode("Asset");
-                    asset.SetAttribute("AccessServer", _primaryUser.Machine);
+                    if (asset != null)
+                        asset.SetAttribute("AccessServer", _primaryUser.Machine);
                 }
 
                 userCount = _userMap.Count;
@@ -212,7 +213,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                     if (_doc != null && _primaryUser != null)
                     {
                         XmlElement asset = (XmlElement)_doc.SelectSingleNode("Asset");
-                        asset.SetAttribute("AccessServer", _primaryUser.Machine);
+                        if (asset != null)
+                            asset.SetAttribute("AccessServer", _primaryUser.Machine);
                     }
                 }
                 else
@@ -333,7 +335,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 DirectoryInfo assetDirInfo = new DirectoryInfo(assetPath);
                 DateTime createTime = assetDirInfo.CreationTime;
                 TimeSpan diff = DateTime.Now - createTime;
-                int diffMin = diff.Hours * 60 + diff.Minutes;
+                int diffMin = (int)diff.TotalMinutes;
 
                 if (diffMin >= 1)
                 {
@@ -538,12 +540,16 @@ namespace IxmeZo.Mseries.MetadataSrv
                 }
                 catch (UnauthorizedAccessException uae)
                 {
+                    if (xmlFile != null) xmlFile.Close();
+                    if (qtFile != null) qtFile.Close();
                     MetadataException me = new MetadataException(uae);
                     me.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
                     me.ThrowError(-2147200401, uae.Message);
                 }
                 catch (Exception e)
                 {
+                    if (xmlFile != null) xmlFile.Close();
+                    if (qtFile != null) qtFile.Close();
                     string msg = string.Format("Asset '{0}'{1} is in use: {2}", assetPath, fileType, e.Message);
                     MetadataException me = new MetadataException(msg, -2147200508);
                     me.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
@@ -806,7 +812,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 foreach (string file in fileList)
                 {
                     string filename = Path.GetFileNameWithoutExtension(file);
-                    string extension = Path.GetExtension(file).Remove(0, 1);
+                    string extension = Path.GetExtension(file).TrimStart('.');
 
                     string path = _assetPath + "\\" + file;
                     string indexPath = _assetPath + "\\" + filename + "_" + extension + ".idx";
@@ -879,8 +885,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     if (dirty && diff.TotalSeconds > 5)
                     {
-                        DoFlush();
-                        flushed = true;
+                        flushed = DoFlush();
                     }
 
                     if (qtDirty && qtDiff.TotalSeconds > RefMovUpdateFrequency)
@@ -892,12 +897,12 @@ namespace IxmeZo.Mseries.MetadataSrv
             
                 lock (_updateLock)
                 {
-                    if (flushed)
+                    if (flushed && _lastUpdate == lastUpdate)
                     {
                         _dirty = false;
                         _lastFlush = DateTime.Now;
                     }
-                    if (qtFlushed)
+                    if (qtFlushed && _lastUpdate == lastUpdate)
                     {
                         _qtDirty = false;
                         _qtLastFlush = DateTime.Now;
@@ -916,7 +921,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             {
                 if (_jpegFile == null && _thumbnail == null)
                 {
-                    using (_primaryUser.Impersonate())
+                    using (user.Impersonate())
                     {
                         try
                         {
@@ -1599,7 +1604,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             }
         }
 
-        private void DoFlush()
+        private bool DoFlush()
         {
             try
             {
@@ -1617,7 +1622,9 @@ namespace IxmeZo.Mseries.MetadataSrv
             {
                 MetadataException me = new MetadataException(e);
                 me.LogEntryPoint("AssetWriteFilter.DoFlush '{0}' failed. {1}.", _assetPath, e.Message);
+                return false;
             }
+            return true;
         }
 
         private static int GetReferenceFileType()
@@ -1687,6 +1694,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 }
             }
 
+            key.Close();
             return retValue;
         }
 
@@ -1806,6 +1814,8 @@ namespace IxmeZo.Mseries.MetadataSrv
             catch (Exception ex)
             {
                 LogAccess.LogMsg("AssetWriterFilter.OpenAssetFiles(): Failed to open xml file {0}. Ex: {1}", xmlPath, ex.Message);
+                if (_xmlFile != null) _xmlFile.Close();
+                _xmlFile = null;
                 throw ex;
             }
 
@@ -1947,10 +1957,11 @@ namespace IxmeZo.Mseries.MetadataSrv
                 Process proc = new Process();
                 proc.StartInfo = startInfo;
                 proc.Start();
+                proc.BeginErrorReadLine();
 
                 // Added the standardOutput code just in case the Process keeps lying around
-                proc.WaitForExit();
                 string strOutput = proc.StandardOutput.ReadToEnd();
+                proc.WaitForExit();
                 proc.Close();
 
                 if (strOutput.Length == 0)
@@ -2076,6 +2087,15 @@ namespace IxmeZo.Mseries.MetadataSrv
                     }
                     catch (Exception)
                     {
+                        lock (_pendingRefFileCreationLock)
+                        {
+                            _workingRefFileAsset = null;
+                            if (RefFileType == AssetWriteFilter.QTReferenceFile)
+                            {
+                                IxmeZo.Mseries.QtCreator.XmlToQt.AbortQtInProgress(false);
+                            }
+                            _refFileAbortFinished.Set();
+                        }
                     }
 
                 }

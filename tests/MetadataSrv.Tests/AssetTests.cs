@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using IxmeZo.MetadataAdmin;
 using IxmeZo.Mseries.MetadataSrv;
 using Xunit;
@@ -54,6 +55,8 @@ namespace MetadataSrv.Tests
 
             Refused("is in use", () => _srv.DeleteAsset(_ann, _bin + @"\clip1"));
             _srv.CloseAsset(_ann, "c1");
+            using (File.Open(_folder + "/clip1.cmf/clip1.mov", FileMode.Create, FileAccess.ReadWrite, FileShare.None))
+                Refused("(.mov) is in use", () => _srv.DeleteAsset(_ann, _bin + @"\clip1"));
             _srv.DeleteAsset(_ann, _bin + @"\clip1");
             Assert.False(_srv.AssetExists(_ann, _bin + @"\clip1"));
             Assert.True(Eventually(() => !Directory.Exists(_folder + "/clip1.del")), "the clean-up removes the .del folder");
@@ -83,8 +86,18 @@ namespace MetadataSrv.Tests
             Refused("does not have write access", () => _srv.WriteThumbnail(bob, "c2", new byte[] { 1 }));
             Refused("is already open", () => _srv.OpenAsset(bob, _bin + @"\clip2?c2", Exclusive, out readWrite));
             Refused("does not exist", () => _srv.OpenAsset(bob, _bin + @"\missing", ReadOnly, out readWrite));
-            _srv.CloseAsset(bob, "c2");
             _srv.CloseAsset(_ann, "c2");
+            bool valid;
+            Assert.Null(_srv.ReadThumbnail(bob, "c2", _bin + @"\clip2", out valid));
+            Assert.False(valid);
+            _srv.CloseAsset(bob, "c2");
+
+            // an asset in the namespaced schema, which has no plain Asset element
+            _srv.CreateAsset(_ann, _bin + @"\pdr", "<XML xmlns=\"PdrDB__1.0\"><Data><Movie MovieId=\"p1\"/></Data></XML>");
+            Assert.Contains("MovieId=\"p1\"", _srv.OpenAsset(bob, _bin + @"\pdr?p1", ReadWrite, out readWrite));
+            Assert.False(readWrite);
+            _srv.CloseAsset(bob, "p1");
+            _srv.CloseAsset(_ann, "p1");
         }
 
         [Fact]
@@ -106,6 +119,17 @@ namespace MetadataSrv.Tests
             _srv.ModifyAsset(_ann, "c3", _bin + @"\clip3", ReadWrite, ServiceFixture.Xml("c3"), null);
             Assert.True((File.GetAttributes(xmlPath) & FileAttributes.ReadOnly) == 0);
             _srv.CloseAsset(_ann, "c3");
+        }
+
+        [Fact]
+        public void ReferenceFileThatCannotBeWrittenDoesNotHoldUpDelete()
+        {
+            _srv.CreateAsset(_ann, _bin + @"\clipR", ServiceFixture.Xml("cR"));
+            Directory.CreateDirectory(_folder + "/clipR.cmf/clipR.mov");
+            _srv.ModifyAsset(_ann, "cR", _bin + @"\clipR", ReadWrite, ServiceFixture.Xml("cR"), null);
+            _srv.CloseAsset(_ann, "cR");
+            Thread.Sleep(1000);
+            Assert.True(Task.Run(() => _srv.DeleteAsset(_ann, _bin + @"\clipR")).Wait(20000), "the delete does not wait for a failed reference file");
         }
 
         [Fact]
