@@ -372,7 +372,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     MetadataException me = new MetadataException(uae);
                     me.LogEntryPoint("AssetWriteFilter.Create '{0}'", assetPath);
-                    me.ThrowError(-2147200401, uae.Message);
+                    me.ThrowError(DBException.NoPermission, uae.Message);
                 }
                 catch (Exception e)
                 {
@@ -452,7 +452,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 {
                     MetadataException me = new MetadataException(uae);
                     me.LogEntryPoint("AssetWriteFilter.CreateBin '{0}'", binPath);
-                    me.ThrowError(-2147200401, uae.Message);
+                    me.ThrowError(DBException.NoPermission, uae.Message);
                 }
                 catch (Exception e)
                 {
@@ -544,14 +544,14 @@ namespace IxmeZo.Mseries.MetadataSrv
                     if (qtFile != null) qtFile.Close();
                     MetadataException me = new MetadataException(uae);
                     me.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
-                    me.ThrowError(-2147200401, uae.Message);
+                    me.ThrowError(DBException.NoPermission, uae.Message);
                 }
                 catch (Exception e)
                 {
                     if (xmlFile != null) xmlFile.Close();
                     if (qtFile != null) qtFile.Close();
                     string msg = string.Format("Asset '{0}'{1} is in use: {2}", assetPath, fileType, e.Message);
-                    MetadataException me = new MetadataException(msg, -2147200508);
+                    MetadataException me = new MetadataException(msg, DBException.AssetInUse);
                     me.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
                     me.ThrowError();
                 }
@@ -611,7 +611,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                     {
                         MetadataException me = new MetadataException(ex);
                         me.LogEntryPoint("AssetWriteFilter.Delete '{0}'", assetPath);
-                        me.ThrowError(-2147200401, ex.Message);
+                        me.ThrowError(DBException.NoPermission, ex.Message);
                     }
                 }
 
@@ -776,7 +776,7 @@ namespace IxmeZo.Mseries.MetadataSrv
             {
                 MetadataException me = new MetadataException(e);
                 me.LogEntryPoint("AssetWriteFilter.DeleteBin '{0}'", binPath);
-                me.ThrowError(-2147200401, e.Message);
+                me.ThrowError(DBException.NoPermission, e.Message);
             }
 
             return delPath;
@@ -1155,7 +1155,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         me.LogEntryPoint("AssetWriteFilter.Move '{0}' '{1}'", newBinId, newAssetPath);
                         if (me.InnerError == -2146232800)
                         {
-                            me.ThrowError(-2147200508, "One or more files for '{0}' are in use", _assetPath);
+                            me.ThrowError(DBException.AssetInUse, "One or more files for '{0}' are in use", _assetPath);
                         }
                         else if (me.InnerError == -2146233088)
                         {
@@ -1243,7 +1243,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         {
                             MetadataException me = new MetadataException(uae);
                             me.LogEntryPoint("AssetWriteFilter.Open '{0}' failed. Unauthorized access.", assetPath);
-                            me.ThrowError(-2147200401, uae.Message);
+                            me.ThrowError(DBException.NoPermission, uae.Message);
                         }
 
                         _openFlagsActual = PdrOpenReadOnly;
@@ -1255,7 +1255,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         {
                             MetadataException me = new MetadataException(fnf);
                             me.LogEntryPoint("AssetWriteFilter.Open '{0}' failed. File not found.", assetPath);
-                            me.ThrowError(-2147200401, fnf.Message);
+                            me.ThrowError(DBException.NoPermission, fnf.Message);
                         }
 
                         _openFlagsActual = PdrOpenReadOnly;
@@ -1267,7 +1267,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         {
                             MetadataException me = new MetadataException(e);
                             me.LogEntryPoint("AssetWriteFilter.Open '{0}' failed. {1}", assetPath, e.Message);
-                            me.ThrowError(-2147200508, e.Message);
+                            me.ThrowError(DBException.AssetInUse, e.Message);
                         }
 
                         _openFlagsActual = PdrOpenReadOnly;
@@ -1284,7 +1284,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                         {
                             MetadataException me = new MetadataException(ex);
                             me.LogEntryPoint("AssetWriteFilter.Open '{0}' for read only failed. {1}", assetPath, ex.Message);
-                            me.ThrowError(-2147200508, ex.Message);
+                            me.ThrowError(DBException.AssetInUse, ex.Message);
                         }
 
                         LogAccess.LogMsg("AssetWriteFilter.Open {0} to readonly instead of readwrite.", assetPath);
@@ -1465,7 +1465,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                                 {
                                     if (iRetry == 2)
                                     {
-                                        me.ThrowError(-2147200508, "One or more files for '{0}' are in use", _assetPath);
+                                        me.ThrowError(DBException.AssetInUse, "One or more files for '{0}' are in use", _assetPath);
                                     }
                                 }
                                 else if (me.InnerError == -2146233088)
@@ -1895,7 +1895,7 @@ namespace IxmeZo.Mseries.MetadataSrv
                 if (!_userMap.ContainsKey(userId))
                 {
                     string msg = string.Format("Client '{0}' has not opened '{1}'", userId, _assetPath);
-                    MetadataException me = new MetadataException(msg, -2147200476);
+                    MetadataException me = new MetadataException(msg, DBException.NotOpen);
                     me.LogEntryPoint("AssetWriteFilter.ValidatePrimaryUser '{0}'", userId);
                     me.ThrowError();
                 }
