@@ -2063,8 +2063,8 @@ namespace IxmeZo.Mseries.MetadataSrv
                                 {
                                     string tmpAssPath = assPath;
                                     string tmpXml = metaDoc.OuterXml;
-                                    Interop.MxfRefFileGenerator.MxfRefFileGenObjClass mrgmcl = new Interop.MxfRefFileGenerator.MxfRefFileGenObjClass();
-                                    mrgmcl.CreateReferenceFile2(ref tmpAssPath, ref tmpXml);
+                                    Interop.MxfRefFileGenerator.MxfRefFileGenObjClass mxfRefFileGen = new Interop.MxfRefFileGenerator.MxfRefFileGenObjClass();
+                                    mxfRefFileGen.CreateReferenceFile2(ref tmpAssPath, ref tmpXml);
                                 }
                             }
                         }
