@@ -30,9 +30,9 @@ namespace MetadataSrv.Tests
             _srv.CreateBin(_ann, _bin);
         }
 
-        private static void Refused(string message, Action job)
+        private static void Refused(string message, Action call)
         {
-            MetadataException e = Assert.Throws<MetadataException>(() => job());
+            MetadataException e = Assert.Throws<MetadataException>(() => call());
             Assert.Contains(message, e.Message);
         }
 

@@ -29,7 +29,7 @@ namespace MetadataSrv.Tests
             DBCoreAccess.Close(db);
 
             Server = Program.Start("single");
-            // QuickTime reference files for the reference file test; read when the first asset job starts.
+            // QuickTime reference files for the reference file test; read when the first asset call starts.
             Registry.LocalMachine.OpenSubKey("SOFTWARE\\IxmeZo Group\\MAN", true).SetValue("ReferenceFileType", 1);
         }
 
