@@ -371,7 +371,8 @@ namespace IxmeZo.Mseries.MetadataSrv
             if (binId != Root)
                 return true;
 
-            string bins = binPath.Length > GetBaseDir(binPath).Length ? binPath.Substring(GetBaseDir(binPath).Length) : string.Empty;
+            string baseDir = GetBaseDir(binPath);
+            string bins = binPath.Length > baseDir.Length ? binPath.Substring(baseDir.Length) : string.Empty;
             foreach (string name in bins.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 List<Row> rows = Query(binPath, "SELECT binId FROM MovieGroup WHERE parentId=@p0 AND binName=@p1 COLLATE NOCASE", binId, name);
